@@ -153,7 +153,11 @@ namespace Intermec.SmartSystems.Services
             {
                 LogPrintf("Licensed - Continuing");
             }
-            
+            return Start();
+        }
+
+        internal bool Start()
+        {
             //-------------------set module and script paths
             m_ModuleDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
             m_ModuleDir += "\\";
@@ -225,6 +229,7 @@ namespace Intermec.SmartSystems.Services
             }
             catch
             {
+                reader.Close();
                 string[] strData = new string[1];
                 strData[0] = m_ModuleDir + m_szSETTINGS_FILE;
 
