@@ -187,6 +187,7 @@ namespace Intermec.SmartSystems.Services
             string log = File.ReadAllText(Log);
             MatchCollection matched = Regex.Matches(log, @"Query Matched, exe - CScript\.exe, CmdLine - .*?(\w+\.vbs)");
             Assert.Equal(started, string.Join(",", matched.Cast<Match>().Select(m => m.Groups[1].Value)));
+            Assert.DoesNotMatch("ExitCode = [1-9]", log);
             if (device == "CK30")
             {
                 Assert.Contains("CmdLine - //B //NoLogo \"" + Dir + "\\Scripts\\first.vbs\" 00001001 CK30 []", log);
