@@ -23,7 +23,7 @@ namespace Intermec.SmartSystems.Services
         private Regex m_rx = new Regex(@"\%.*?\%", RegexOptions.Compiled);
 
         uint m_context = 1000;
-        string m_sCSrciptExe = "CScript.exe";
+        string m_sCScriptExe = "CScript.exe";
         string m_sCScriptCmdLine = "//B //NoLogo";
         ArrayList m_ScriptContexts = new ArrayList();
 
@@ -571,13 +571,13 @@ namespace Intermec.SmartSystems.Services
                     ps.Arguments = CmdLine;
                     ps.CreateNoWindow = true;
                     ps.ErrorDialog = false;
-                    ps.FileName = m_sCSrciptExe;
+                    ps.FileName = m_sCScriptExe;
                     ps.UseShellExecute = false;
                     ps.Verb = "Run";
                     ps.WindowStyle = ProcessWindowStyle.Hidden;
                     ps.WorkingDirectory = m_ScriptDir;
 
-                    LogPrintf("  Query Matched, exe - {0}, CmdLine - {1}", m_sCSrciptExe, CmdLine);
+                    LogPrintf("  Query Matched, exe - {0}, CmdLine - {1}", m_sCScriptExe, CmdLine);
                     try
                     {
                         Process proc = Process.Start(ps);
@@ -598,7 +598,7 @@ namespace Intermec.SmartSystems.Services
                     catch
                     {
                         string[] strData = new string[3];
-                        strData[0] = m_sCSrciptExe;
+                        strData[0] = m_sCScriptExe;
                         strData[1] = CmdLine;
                         strData[2] = m_ScriptDir;
                         LogEvent(IManagedSubService.SS_SEVERITY_TYPE.Critical, 205142, "ScriptDispatcher::ProcessXmlMessage", 0, 0, null, strData);
