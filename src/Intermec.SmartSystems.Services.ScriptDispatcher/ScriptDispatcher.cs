@@ -55,7 +55,7 @@ namespace Intermec.SmartSystems.Services
         private Thread m_ScriptWatcherThread;
         #endregion
 
-        #region LogPrintfinc_context
+        #region LogPrintf
         private string szLogFilePath;
         private string szLogFileName;
         private void LogPrintf(string msgFmt, params Object[] list)
