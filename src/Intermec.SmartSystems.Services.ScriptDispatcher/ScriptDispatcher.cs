@@ -650,7 +650,7 @@ namespace Intermec.SmartSystems.Services
 
             bool CscriptPrependNameAndContext = ActionType.EndsWith("D");
 
-            string CmdLine = (string)CmdLineAttr.Value;
+            string CmdLine = CmdLineAttr.Value;
             StringBuilder sbCmdLine = new StringBuilder(CmdLine);
 
             MatchCollection mc = m_rx.Matches(sbCmdLine.ToString());
@@ -658,10 +658,10 @@ namespace Intermec.SmartSystems.Services
             foreach (Match m in mc)
             {
                 string key = m.Groups[0].Value;
-                XmlNode sumNode = doc.SelectSingleNode(key.Replace("%", ""));
-                if (sumNode != null)
+                XmlNode valueNode = doc.SelectSingleNode(key.Replace("%", ""));
+                if (valueNode != null)
                 {
-                    sbCmdLine.Replace(key, sumNode.InnerText);
+                    sbCmdLine.Replace(key, valueNode.InnerText);
                 }
                 else
                 {
